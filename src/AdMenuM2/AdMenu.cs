@@ -158,7 +158,7 @@ namespace AdMenuM2
 			if (idcmd == CMD_ID){
 				switch(uflags){
 					case GCS_HELPTEXTW:
-						commandstring = new StringBuilder("真魚[まな]で開く");
+						commandstring.Append("真魚[まな]で開く");
 						break;
 				}
 				return(0);
