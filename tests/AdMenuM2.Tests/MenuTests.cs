@@ -18,7 +18,7 @@ namespace AdMenuM2.Tests
 		public MenuTests()
 		{
 			// The second starts with a UTF-16 BOM and holds a byte of 7 or less after it.
-			textFiles = new[] { File("a.txt", Encoding.ASCII.GetBytes("hello\r\n")), File("b.txt", new byte[] { 0xff, 0xfe, 0x41, 0x00, 0x05, 0x00 }) };
+			textFiles = new[] { NewFile("a.txt", Encoding.ASCII.GetBytes("hello\r\n")), NewFile("b.txt", new byte[] { 0xff, 0xfe, 0x41, 0x00, 0x05, 0x00 }) };
 		}
 
 		public void Dispose()
@@ -26,10 +26,10 @@ namespace AdMenuM2.Tests
 			Directory.Delete(folder, true);
 		}
 
-		private string File(string name, byte[] content)
+		private string NewFile(string name, byte[] content)
 		{
 			string path = Path.Combine(folder, name);
-			System.IO.File.WriteAllBytes(path, content);
+			File.WriteAllBytes(path, content);
 			return path;
 		}
 
@@ -53,7 +53,7 @@ namespace AdMenuM2.Tests
 		[Fact]
 		public void BinaryFileOrDefaultOnlyFlagGetsNoItem()
 		{
-			string binary = File("c.bin", new byte[] { 0x4d, 0x5a, 0x90, 0x00, 0x03 });
+			string binary = NewFile("c.bin", new byte[] { 0x4d, 0x5a, 0x90, 0x00, 0x03 });
 			Assert.Equal(0, Menu(textFiles[0], binary).QueryContextMenu(1, 0, 1, 0x7fff, 0));
 			Assert.Equal(0, Menu(textFiles).QueryContextMenu(1, 0, 1, 0x7fff, 1));
 		}
@@ -68,7 +68,7 @@ namespace AdMenuM2.Tests
 
 			// The editor runs on its own: wait for it to log both files.
 			string log = Path.Combine(Path.GetDirectoryName(typeof(AdMenu).Assembly.Location), "Mana2.log");
-			Func<bool> logged = () => System.IO.File.Exists(log) && Array.TrueForAll(textFiles, System.IO.File.ReadAllText(log).Contains);
+			Func<bool> logged = () => File.Exists(log) && Array.TrueForAll(textFiles, File.ReadAllText(log).Contains);
 			for (int wait = 0; wait < 300 && !logged(); wait++)
 				Thread.Sleep(100);
 			Assert.True(logged());
