@@ -1,5 +1,5 @@
-/* Stand-in for kernel32's GlobalAlloc and GlobalLock, which do not exist here. As in 32-bit
-   Windows, a block is known by a small handle number, and GlobalLock turns it into memory. */
+/* Stand-in for kernel32's GlobalAlloc, GlobalLock and GlobalFree, which do not exist here. As in
+   32-bit Windows, a block is known by a small handle number, and GlobalLock turns it into memory. */
 #include <stdlib.h>
 
 #define BLOCKS 256
@@ -17,4 +17,13 @@ unsigned GlobalAlloc(unsigned uFlags, size_t dwBytes)
 void *GlobalLock(unsigned hMem)
 {
 	return hMem < BLOCKS ? blocks[hMem] : NULL;
+}
+
+unsigned GlobalFree(unsigned hMem)
+{
+	if (hMem >= BLOCKS || !blocks[hMem])
+		return hMem;
+	free(blocks[hMem]);
+	blocks[hMem] = NULL;
+	return 0;
 }

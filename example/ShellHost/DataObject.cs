@@ -6,8 +6,9 @@ namespace ShellHost
 {
 	/// <summary>
 	/// The data object Explorer hands a shell extension: a native COM object whose GetData
-	/// answers CF_HDROP with the selected files in an HGLOBAL. Its methods live as long as the
-	/// process, so an object stays usable for as long as anyone holds it.
+	/// answers CF_HDROP with the selected files in an HGLOBAL, which the caller then owns and
+	/// releases. Its methods live as long as the process, so an object stays usable for as long as
+	/// anyone holds it.
 	/// </summary>
 	public static class DataObject
 	{

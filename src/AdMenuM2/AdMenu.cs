@@ -76,6 +76,7 @@ namespace AdMenuM2
 			[PreserveSig] int EnumDAdvise(ref object a);
 		};
 		[DllImport("shell32", CharSet=CharSet.Unicode)] private static extern uint DragQueryFile(uint hDrop, uint iFile, [Out] StringBuilder lpszFile, int cch);
+		[DllImport("ole32")]   private static extern void ReleaseStgMedium(ref STGMEDIUM pmedium);
 		[DllImport("user32")]  private static extern bool InsertMenu(int hMenu, int uPosition, uint uFlags, int uIDNewItem, string lpNewItem);
 		/// <summary>
 		/// Must match the Guid attribute on AdMenu, because the registry keys and the Approved
@@ -201,6 +202,8 @@ namespace AdMenuM2
 						DragQueryFile(hDrop, i, sb, sb.Capacity + 1);
 						FList[i] = sb.ToString();
 					}
+					// This frees the HDROP, which GetData handed over to this handler.
+					ReleaseStgMedium(ref st);
 				}
 			}
 			catch
