@@ -136,7 +136,7 @@ namespace AdMenuM2
 						for(int c=0;c<FList.Length;c++)
 						{
 							psi.Arguments = "\"" + FList[c] +"\"";
-							Process.Start(psi).WaitForInputIdle();
+							using(Process p = Process.Start(psi)) p.WaitForInputIdle();
 						}
 						return (0);
 					}
