@@ -259,6 +259,11 @@ namespace AdMenuM2
 					BaseKey.DeleteSubKey(@"*\shellex\ContextMenuHandlers\"+GuidString);
 					OurKey.Close();
 				}
+
+				// The approval value that RegisterServer wrote. Any failure here is swallowed.
+				OurKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Shell Extensions\Approved", true);
+				OurKey.DeleteValue(GuidString, false);
+				OurKey.Close();
 			}
 			catch
 			{
