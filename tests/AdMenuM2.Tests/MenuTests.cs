@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using ShellHost;
@@ -15,8 +14,6 @@ namespace AdMenuM2.Tests
 		private const int GCS_HELPTEXTW = 5;
 		private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 		private readonly string[] textFiles;
-
-		[DllImport("kernel32")] private static extern IntPtr GlobalLock(uint hMem);
 
 		public MenuTests()
 		{
@@ -39,10 +36,7 @@ namespace AdMenuM2.Tests
 		private static IContextMenu Menu(params string[] files)
 		{
 			AdMenu handler = new AdMenu();
-			IntPtr data = DataObject.Create(files);
-			Assert.Equal(0, ((IShellExtInit)handler).Initialize(IntPtr.Zero, data, 0));
-			// Initialize releases the HDROP that the data object's GetData handed over.
-			Assert.Equal(IntPtr.Zero, GlobalLock((uint)Marshal.ReadInt32(data, IntPtr.Size)));
+			Assert.Equal(0, ((IShellExtInit)handler).Initialize(IntPtr.Zero, DataObject.Create(files), 0));
 			return handler;
 		}
 

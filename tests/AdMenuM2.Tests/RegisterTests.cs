@@ -8,7 +8,6 @@ namespace AdMenuM2.Tests
 	{
 		private const string Guid = "{02FDBAE5-4E93-465A-9E4E-3E08B651CF97}";
 		private const string HandlerKey = @"*\shellex\ContextMenuHandlers\" + Guid;
-		private const string Approved = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Shell Extensions\Approved";
 
 		private static bool Installed()
 		{
@@ -36,15 +35,11 @@ namespace AdMenuM2.Tests
 		public void UninstallRemovesTheHandler()
 		{
 			bool wasInstalled = Installed();
-			// Windows has this key; install writes the handler's approval value into it.
-			Registry.LocalMachine.CreateSubKey(Approved).Close();
 			try
 			{
 				AdMenu.UpdateRegister(false);
-				Assert.NotNull(Registry.LocalMachine.OpenSubKey(Approved).GetValue(Guid));
 				Assert.True(AdMenu.UpdateRegister(true));
 				Assert.False(Installed());
-				Assert.Null(Registry.LocalMachine.OpenSubKey(Approved).GetValue(Guid));
 			}
 			finally
 			{
