@@ -230,11 +230,11 @@ namespace AdMenuM2
 				OurKey.SetValue("", GuidString);
 				OurKey.Close();
 
-				const string hkcuRoot = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Shell Extensions\Approved";
+				const string approvedKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Shell Extensions\Approved";
 				BaseKey=Registry.LocalMachine;
 				// This needs write access to HKEY_LOCAL_MACHINE. Any failure here is swallowed and
 				// does not change what RegisterAssembly returns.
-				OurKey=BaseKey.OpenSubKey(hkcuRoot, true);
+				OurKey=BaseKey.OpenSubKey(approvedKey, true);
 				OurKey.SetValue(GuidString, "Context Menu Shell Extension For Mana2.xx");
 				OurKey.Close();
 			}
