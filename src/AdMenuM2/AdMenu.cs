@@ -176,7 +176,7 @@ namespace AdMenuM2
 			{
 				if (lpdobj!=IntPtr.Zero)
 				{
-					IDataObject a = (IDataObject) Marshal.GetObjectForIUnknown(lpdobj);
+					IDataObject dataObject = (IDataObject) Marshal.GetObjectForIUnknown(lpdobj);
 
 					//FORMATETCクラス のデータ生成
 					FORMATETC fe = new FORMATETC();
@@ -189,7 +189,7 @@ namespace AdMenuM2
 					STGMEDIUM st = new STGMEDIUM();
 
 					//DataObject から STGMEDIUM形式で取得する
-					a.GetData(ref fe, ref st);
+					dataObject.GetData(ref fe, ref st);
 					uint hDrop = st.hGlobal;
 					// With iFile set to uint.MaxValue, DragQueryFile returns the file count
 					// instead of copying a name.
