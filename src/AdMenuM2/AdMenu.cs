@@ -299,12 +299,10 @@ namespace AdMenuM2
 			FileMode		mode = FileMode.Open;
 			FileAccess		access = FileAccess.Read;
 			FileShare		share = FileShare.Read;
-			FileStream		fs = null;
 
 			try
 			{
-				fs = new FileStream(fileName, mode, access, share);
-				return fs;
+				return new FileStream(fileName, mode, access, share);
 			}
 			catch
 			{
@@ -315,8 +313,7 @@ namespace AdMenuM2
 			share |= FileShare.ReadWrite;
 			try
 			{
-				fs = new FileStream(fileName, mode, access, share);
-				return fs;
+				return new FileStream(fileName, mode, access, share);
 			}
 			catch
 			{
