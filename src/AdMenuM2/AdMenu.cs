@@ -85,6 +85,12 @@ namespace AdMenuM2
 		private static string GuidString { get { return "{02FDBAE5-4E93-465A-9E4E-3E08B651CF97}";}}
 
 		/// <summary>
+		/// The key under HKEY_LOCAL_MACHINE where RegisterServer approves the handler and
+		/// UnregisterServer withdraws that approval.
+		/// </summary>
+		private const string ApprovedKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Shell Extensions\Approved";
+
+		/// <summary>
 		/// Initialize fills this and resets it to empty on failure. With an empty list,
 		/// GetAllHeaderIsText returns true and InvokeCommand starts nothing.
 		/// </summary>
@@ -230,11 +236,10 @@ namespace AdMenuM2
 				OurKey.SetValue("", GuidString);
 				OurKey.Close();
 
-				const string approvedKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Shell Extensions\Approved";
 				BaseKey=Registry.LocalMachine;
 				// This needs write access to HKEY_LOCAL_MACHINE. Any failure here is swallowed and
 				// does not change what RegisterAssembly returns.
-				OurKey=BaseKey.OpenSubKey(approvedKey, true);
+				OurKey=BaseKey.OpenSubKey(ApprovedKey, true);
 				OurKey.SetValue(GuidString, "Context Menu Shell Extension For Mana2.xx");
 				OurKey.Close();
 			}
@@ -261,7 +266,7 @@ namespace AdMenuM2
 				}
 
 				// The approval value that RegisterServer wrote. Any failure here is swallowed.
-				OurKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Shell Extensions\Approved", true);
+				OurKey = Registry.LocalMachine.OpenSubKey(ApprovedKey, true);
 				OurKey.DeleteValue(GuidString, false);
 				OurKey.Close();
 			}
